@@ -1,0 +1,58 @@
+namespace ClueSync
+{
+    /// <summary>
+    /// The high byte of each value is the second tag byte of a record.
+    /// </summary>
+    enum DATA : int
+    {
+        ECG = 0x100,
+        RPOS125 = 0x200,
+        RPOS100 = 0x300,
+        CALC = 0x400 
+    }
+
+    enum DATACHANNEL : int
+    {
+        FIXED = 0x01,
+        CABLE = 0x02
+    }
+
+    enum DATA_TYPE : int             // enum for differentiating between the records we can handle
+    {
+        /// <summary>
+        /// Combined codes: ECG_8BIT is 0x101, RPOS125_16BIT 0x202, RPOS100_16BIT 0x302.
+        /// </summary>
+        ECG_8BIT = (int)DATA.ECG | (int)FORMAT.DELTA_8BIT,
+        RPOS125_16BIT = (int)DATA.RPOS125 | (int)FORMAT.DELTA_16BIT,
+        RPOS100_16BIT = (int)DATA.RPOS100 | (int)FORMAT.DELTA_16BIT
+    }
+
+    /// <summary>
+    /// Numbered from 0 in declared order to match the header's type field; reordering changes
+    /// decoding.
+    /// </summary>
+    enum DeviceType : int
+    {
+        clueMedical,
+        clue,
+        clue24,
+        clueLife
+    }
+
+    /// <summary>
+    /// Each value is the first tag byte of a record.
+    /// </summary>
+    enum FORMAT : int          // enumeratation for the formats of the different records we can handle
+    {
+        DELTA_8BIT = 0x01,
+        DELTA_16BIT = 0x02,
+        ABS_16BIT = 0x03,
+        FLOAT = 0x4
+    }
+
+    class matrix
+    {
+
+        public float[] matrix_512;
+    }
+}
