@@ -54,5 +54,22 @@ namespace ClueSync
     {
 
         public float[] matrix_512;
+
+        /// <summary>
+        /// Fills matrix_512, by rows, with M = I - X(X'X)^-1 X' for X = [1, i], i = 0..511, which
+        /// removes the least-squares straight line from 512 values.
+        /// </summary>
+        public matrix()
+        {
+            const int npts = 512;
+            double c = (npts - 1) / 2.0;
+            double sxx = 0;
+            for (int k = 0; k < npts; k++)
+                sxx += (k - c) * (k - c);
+            matrix_512 = new float[npts * npts];
+            for (int i = 0; i < npts; i++)
+                for (int j = 0; j < npts; j++)
+                    matrix_512[npts * i + j] = (float)((i == j ? 1 : 0) - 1.0 / npts - (i - c) * (j - c) / sxx);
+        }
     }
 }
