@@ -42,16 +42,17 @@ namespace ClueSync
             this._ecgdata = new ECG_DATA[ecgheadercount];
 
             int startposition = 0;
+            int end = 0x40;
             for(int i = 0; i < _rrdata.Length; i++){
 
-                // Each search starts 0x40 past the previous record start; for the first record
-                // that is where the file header ends.
-                startposition = adress_of_DataHeader(rawdata, FORMAT.DELTA_16BIT, DATA.RPOS100, 0x40 + startposition);
-                int end = end_of_DataHeader(rawdata, FORMAT.DELTA_16BIT, DATA.RPOS100, startposition);
+                // Each search starts where the previous record ends; for the first record that is
+                // where the file header ends.
+                startposition = adress_of_DataHeader(rawdata, FORMAT.DELTA_16BIT, DATA.RPOS100, end);
+                end = end_of_DataHeader(rawdata, FORMAT.DELTA_16BIT, DATA.RPOS100, startposition);
 
-                // The helpers return 0 on failure, so an end of 0 after a nonzero start lands
-                // here.
-                if (end < startposition)
+                // The helpers return 0 on failure, so a start of 0, or an end of 0 after a nonzero
+                // start, lands here.
+                if (startposition == 0 || end < startposition)
                 {
                     throw new ArgumentException("Invalid record length.", "rawdata");
                 }
@@ -64,13 +65,13 @@ namespace ClueSync
                 _rrdata[i] = new RR_DATA(data_);
             }
 
-            startposition = 0;
+            end = 0x40;
             for(int i = 0; i < _ecgdata.Length; i++){
 
-                startposition = adress_of_DataHeader(rawdata, FORMAT.DELTA_8BIT, DATA.ECG, 0x40 + startposition);
-                int end = end_of_DataHeader(rawdata, FORMAT.DELTA_8BIT, DATA.ECG, startposition);
+                startposition = adress_of_DataHeader(rawdata, FORMAT.DELTA_8BIT, DATA.ECG, end);
+                end = end_of_DataHeader(rawdata, FORMAT.DELTA_8BIT, DATA.ECG, startposition);
 
-                if (end < startposition)
+                if (startposition == 0 || end < startposition)
                 {
                     throw new ArgumentException("Invalid record length.", "rawdata");
                 }
@@ -96,7 +97,7 @@ namespace ClueSync
             while(kk < data.Length)
             {
 
-                if(data[kk] == (byte)form){
+                if(data[kk] == (byte)form && data[kk + 1] == (byte)((int)datatype >> 8)){
                     kk++;
                     // Only the high byte of the DATA value is stored, so ECG matches 0x01 and
                     // RPOS100 matches 0x03.
@@ -104,7 +105,7 @@ namespace ClueSync
                     {
                         kk++;
                         len = BitConverter.ToInt32(data, kk);
-                        if (len < 0 || len > data.Length - kk)
+                        if (len < 0 || len > data.Length - kk - 4)
                         {
                             return count;
                         }
@@ -154,7 +155,7 @@ namespace ClueSync
             while (kk < data.Length)
             {
 
-                if (data[kk] == (byte)form)
+                if (data[kk] == (byte)form && data[kk + 1] == (byte)((int)datatype >> 8))
                 {
                     kk++;
                     if (data[kk] == (byte)((int)datatype >> 8))
@@ -197,7 +198,7 @@ namespace ClueSync
                     {
                         kk++;
                         len = BitConverter.ToInt32(data, kk);
-                        if (len < 0 || len > data.Length - kk)
+                        if (len < 0 || len > data.Length - kk - 4)
                         {
                             return 0;
                         }

@@ -42,6 +42,38 @@ namespace ClueSync.Tests
         }
 
         [Fact]
+        public void Each_search_starts_where_the_previous_record_ends()
+        {
+            byte[] raw = Recording.Concat(Recording.Header(),
+                Recording.Record(FORMAT.DELTA_16BIT, DATA.RPOS100, Recording.RrPayload(new[] { 300, 800, 810 })),
+                Recording.Record(FORMAT.DELTA_8BIT, DATA.ECG, new byte[] { 1, 2, 3, 4 }),
+                Recording.Record(FORMAT.DELTA_16BIT, DATA.RPOS100, Recording.RrPayload(new[] { 250, 790 })),
+                Recording.Record(FORMAT.DELTA_8BIT, DATA.ECG, new byte[] { 5, 0xFF, 0xFF }));
+
+            CLUEDATA dat = new CLUEDATA(raw);
+
+            Assert.Equal(new[] { 300, 800, 810 }, dat._rrdata[0]._data);
+            Assert.Equal(new[] { 250, 790 }, dat._rrdata[1]._data);
+            Assert.Equal(new[] { 1, 3, 6, 10 }, dat._ecgdata[0]._data);
+            Assert.Equal(new[] { 5, 4, 3 }, dat._ecgdata[1]._data);
+        }
+
+        [Fact]
+        public void A_record_of_the_same_format_and_another_type_is_skipped_whole()
+        {
+            byte[] raw = Recording.Concat(Recording.Header(),
+                Recording.Record(FORMAT.DELTA_16BIT, DATA.RPOS125, Recording.RrPayload(new[] { 1000, 2, 770, 5 })),
+                Recording.Record(FORMAT.DELTA_16BIT, DATA.RPOS100, Recording.RrPayload(new[] { 300, 800 })),
+                Recording.Record(FORMAT.DELTA_8BIT, DATA.ECG, new byte[] { 1, 2 }));
+
+            CLUEDATA dat = new CLUEDATA(raw);
+
+            Assert.Single(dat._rrdata);
+            Assert.Equal(new[] { 300, 800 }, dat._rrdata[0]._data);
+            Assert.Equal(new[] { 1, 3 }, dat._ecgdata[0]._data);
+        }
+
+        [Fact]
         public void A_record_running_past_the_end_stops_the_count()
         {
             byte[] ecg = Recording.Record(FORMAT.DELTA_8BIT, DATA.ECG, new byte[] { 1, 2, 3 });
