@@ -190,11 +190,11 @@ namespace ClueSync
                   outp.Write(UTF8Encoding.UTF8.GetBytes(cm_shift), 0, UTF8Encoding.UTF8.GetBytes(cm_shift).Length);
                   len += UTF8Encoding.UTF8.GetBytes(cm_shift).Length;
                 }
+                ecg_val = dat._ecgdata[0]._data[dat._ecgdata[0]._data.Length - len_max];
+                len_max--;
                 tmp_str = String.Format("0 {0:d} m\n", (int)(ecg_val * scale_ecg));
                 outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                 len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
-                ecg_val = dat._ecgdata[0]._data[dat._ecgdata[0]._data.Length - len_max];
-                len_max--;
                 // One strip holds about 2000 samples, with x stepping by 2 up to 4000. len_max
                 // counts the samples still unread, so the next strip carries on where this one
                 // stopped.
