@@ -24,11 +24,12 @@ namespace ClueSync
             // current process from killing itself.
             if (System.Diagnostics.Process.GetProcessesByName(@"ClueSync.exe").Length > 1)
             {
-                for (int i = 0; i < Process.GetProcessesByName(@"ClueSync").Length; i++)
+                Process[] running = Process.GetProcessesByName(@"ClueSync");
+                for (int i = 0; i < running.Length; i++)
                 {
-                    if (Process.GetProcessesByName(@"ClueSync")[i].Id != Process.GetCurrentProcess().Id)
+                    if (running[i].Id != Process.GetCurrentProcess().Id)
                     {
-                        Process.GetProcessesByName(@"ClueSync")[i].Kill();
+                        running[i].Kill();
                         // Kill returns before the target has exited, so the pause gives it time to
                         // end.
                         Thread.Sleep(2000);
@@ -37,11 +38,12 @@ namespace ClueSync
             }
             else if (System.Diagnostics.Process.GetProcessesByName(@"clueSync").Length > 1)
             {
-                for (int i = 0; i < Process.GetProcessesByName(@"clueSync").Length; i++)
+                Process[] running = Process.GetProcessesByName(@"clueSync");
+                for (int i = 0; i < running.Length; i++)
                 {
-                    if (Process.GetProcessesByName(@"clueSync")[i].Id != Process.GetCurrentProcess().Id)
+                    if (running[i].Id != Process.GetCurrentProcess().Id)
                     {
-                        Process.GetProcessesByName(@"clueSync")[i].Kill();
+                        running[i].Kill();
                         Thread.Sleep(2000);
                     }
                 }
