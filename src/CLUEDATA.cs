@@ -97,22 +97,17 @@ namespace ClueSync
             while(kk < data.Length)
             {
 
+                // Only the high byte of the DATA value is stored, so ECG matches 0x01 and
+                // RPOS100 matches 0x03.
                 if(data[kk] == (byte)form && data[kk + 1] == (byte)((int)datatype >> 8)){
-                    kk++;
-                    // Only the high byte of the DATA value is stored, so ECG matches 0x01 and
-                    // RPOS100 matches 0x03.
-                    if (data[kk] == (byte)((int)datatype >> 8))
+                    kk += 2;
+                    len = BitConverter.ToInt32(data, kk);
+                    if (len < 0 || len > data.Length - kk - 4)
                     {
-                        kk++;
-                        len = BitConverter.ToInt32(data, kk);
-                        if (len < 0 || len > data.Length - kk - 4)
-                        {
-                            return count;
-                        }
-                        kk += len + 4;
-                        count++;
-
+                        return count;
                     }
+                    kk += len + 4;
+                    count++;
                 }
                 else
                 {
@@ -157,12 +152,7 @@ namespace ClueSync
 
                 if (data[kk] == (byte)form && data[kk + 1] == (byte)((int)datatype >> 8))
                 {
-                    kk++;
-                    if (data[kk] == (byte)((int)datatype >> 8))
-                    {
-                        kk++;
-                        return kk - 2;
-                    }
+                    return kk;
                 }
                 else
                 {
