@@ -28,34 +28,34 @@ namespace ClueSync
         const double VHF_HIGH = 0.5;
 
         /* Interpolation method for fft resample */
-        enum interpolatee
+        enum interpolation_method
         {
           INT_LIN,
           INT_SPLINE
         }
-        interpolatee interpolate = interpolatee.INT_LIN;
+        interpolation_method interpolate = interpolation_method.INT_LIN;
         /* state of a single rr interval */
-        enum rrs
+        enum rr_state
         {
           RR_OK,
           RR_LONG,
           RR_SHORT,
           RR_ES
         }
-        enum trende
+        enum trend_method
         {
           TREND_NONE,
           TREND_CONST,
           TREND_LIN,
           TREND_SMOOTH
         }
-        trende trend = trende.TREND_LIN;
-        enum windowe
+        trend_method trend = trend_method.TREND_LIN;
+        enum window_method
         {
           WIN_NONE,
           WIN_HANN
         }
-        windowe window;
+        window_method window;
 
         /* minimum length of rr_interval for spectral calculations in sec */
         const long min_rr_len = 117;
