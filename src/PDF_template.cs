@@ -696,7 +696,7 @@ namespace ClueSync
         {
           int i, rr_count;
           long delta, mean, k;
-          float mean_time=0, mean_1=0, mean_beta_alpha=0, beta0=0, beta1=0;
+          float beat_time=0, mean_1=0, mean_beta_alpha=0, beta0=0, beta1=0;
           int rr_len = rr.Length;
 
           k=0;
@@ -741,16 +741,16 @@ namespace ClueSync
           cd.heart_period = (float)k/(float)rr_count/1000.0;
 
           /* calculate statistics */
-          mean_time=rr[0];
+          beat_time=rr[0];
           for(i=1;i<rr_len;i++)
           {
-            mean_time += rr[i];
+            beat_time += rr[i];
             if (rr_flags[i]==1)
             {
-              mean_1 += mean_time;
+              mean_1 += beat_time;
               mean_beta_alpha += rr[i];
-              beta0 += mean_time*mean_time;
-              beta1 += mean_time*rr[i];
+              beta0 += beat_time*beat_time;
+              beta1 += beat_time*rr[i];
             }
           }
           // Scaling converts the sums to seconds, so alpha is in seconds and beta has no unit.
@@ -767,15 +767,15 @@ namespace ClueSync
            * WARNING: SDNN MUST BE CALC AFTER LINEAR COEFS!!! 
            */
           cd.sdnn = 0;
-          mean_time=rr[0];
+          beat_time=rr[0];
           for(i=1;i<rr_len;i++)
           {
-            mean_time += rr[i];
+            beat_time += rr[i];
             if (rr_flags[i]==1)
             {
               // SDNN is the spread of the residuals around the trend line, so it needs alpha and
               // beta first.
-              float time_delta = rr[i]/1000f - ((float)cd.alpha + (float)cd.beta * mean_time / 1000f);
+              float time_delta = rr[i]/1000f - ((float)cd.alpha + (float)cd.beta * beat_time / 1000f);
               cd.sdnn += time_delta*time_delta;
             }
           }
@@ -798,9 +798,9 @@ namespace ClueSync
         public int calc_spectrum_test(ref t_calc_data cdata, CLUEDATA ecg_id)
         {
             int loop, i3;
-            int rr_start;
+            int rr_count;
             int x_count, y_count;
-            float ms, rr_duration, pos;
+            float beat_time, rr_duration, pos;
             double frq;
             int rr_raw_len = ecg_id._rrdata[0]._data.Length;
             int [] rr_raw = ecg_id._rrdata[0]._data;
@@ -813,18 +813,18 @@ namespace ClueSync
 
             /* calculate heart rate and linear coef step 1 */
             float mean_rr = 0;
-            rr_start = calc_mean_rr(rr_raw, ref rr_flags, ref mean_rr, ref cdata);
+            rr_count = calc_mean_rr(rr_raw, ref rr_flags, ref mean_rr, ref cdata);
             /* quit if step 1 already found crappy data */
-            if (rr_start == 0) return 0;
+            if (rr_count == 0) return 0;
 
             x_count = 0;
             y_count = 0;
-            float[] x_raw=new float[rr_start];
-            float[] y_raw=new float[rr_start];
-            float[] y2   =new float[rr_start];
-            ms = rr_raw[0] / 1000f;
+            float[] x_raw=new float[rr_count];
+            float[] y_raw=new float[rr_count];
+            float[] y2   =new float[rr_count];
+            beat_time = rr_raw[0] / 1000f;
             rr_duration = 0;
-            int X_len=0;
+            int rejected_count=0;
             for (loop=1; loop<rr_raw_len; loop++) 
             {
               rr_duration += rr_raw[loop] / 1000f;
@@ -832,34 +832,34 @@ namespace ClueSync
               {
                 // A gap of more than 4 s at or after the spectrum start aborts the analysis. The
                 // source keeps this as written.
-                if ((rr_duration>4)&&(ms>=FFT_STARTPOS)) 
+                if ((rr_duration>4)&&(beat_time>=FFT_STARTPOS)) 
                   return 0;
-                ms += rr_duration;
+                beat_time += rr_duration;
                 rr_duration = rr_raw[loop] / 1000f;
-                x_raw[x_count] = ms;
+                x_raw[x_count] = beat_time;
                 x_count++;
                 y_raw[y_count] = rr_duration;
                 y_count++;
                 rr_duration = 0;
               }
-              else if ((ms + rr_duration) >= FFT_STARTPOS)
-                X_len++;
+              else if ((beat_time + rr_duration) >= FFT_STARTPOS)
+                rejected_count++;
             }
             /* defense against unstable cardiogram */
-            if (X_len >= 10) return 0;
+            if (rejected_count >= 10) return 0;
 
-            float[] Y7 = new float[FFT_LEN];
+            float[] resampled = new float[FFT_LEN];
             float[] input = new float[1024];
             float[] inbuf = new float[1024];
 
-            spline(x_raw, y_raw, rr_start, 0, 0, ref y2);
+            spline(x_raw, y_raw, rr_count, 0, 0, ref y2);
             int len=0;
             i3=0;
             pos=(float)FFT_STARTPOS;
             while(i3 < FFT_LEN) 
             {
-              splint(x_raw, y_raw, y2, rr_start, pos, ref rr_duration);
-              Y7[len] = rr_duration;
+              splint(x_raw, y_raw, y2, rr_count, pos, ref rr_duration);
+              resampled[len] = rr_duration;
               /* Hann window */
               rr_duration *= (float)(Math.Cos(-3.14159265 + i3*2.0*3.14159265/512.0) + 1.0) / 2f;
               len++; 
@@ -870,10 +870,10 @@ namespace ClueSync
               pos += 0.21459228f; /* 1/FFT_RATE sec */
             }
             len -= 2048;
-            cdata.y_trendless = Y7;
+            cdata.y_trendless = resampled;
             // Multiplying by matrix_512 gives the trendless series in input. Its first 512 entries
             // replace the interleaved data that was written above.
-            mmulf(new matrix().matrix_512, Y7, ref input, FFT_LEN);
+            mmulf(new matrix().matrix_512, resampled, ref input, FFT_LEN);
             /* calculate rms rr val */
             cdata.rr_sdtrendless = 0;
             for (i3 = 0; i3 < FFT_LEN; i3++)
