@@ -127,7 +127,7 @@ namespace ClueSync
           len_max = dat._ecgdata[0]._data.Length;
           
           first_id = header_pdf.variant[1].first_id;
-          string set_param="S\n", restore="Q\n", endtext="ET\nQ\n", set_fill_gray="0.6 g\n";
+          string stroke="S\n", restore="Q\n", endtext="ET\nQ\n", set_fill_gray="0.6 g\n";
 
           uint xi=1;
           int i_flen = 0;
@@ -164,8 +164,8 @@ namespace ClueSync
               // Each later strip is drawn 480 units below the one before it, in the scaled and
               // rotated space set up by cm and cm_rot.
               string cm_shift = "1 0 0 1 0 -480 cm\n";
-              string a = "q\n1 g\n" + "380 450 50 30 re\n" + "f\n" + restore;
-              string b = "q\n1 0 0 1 283.5 504.3 cm\nBT\n/F1 12 Tf\n12 TL\n";
+              string blank_box = "q\n1 g\n" + "380 450 50 30 re\n" + "f\n" + restore;
+              string begin_text = "q\n1 0 0 1 283.5 504.3 cm\nBT\n/F1 12 Tf\n12 TL\n";
               double scale_ecg = 0.42164146828293664;
               if (j == 1)
               {
@@ -228,27 +228,27 @@ namespace ClueSync
                 // The amount by which the last peak overshot the strip becomes the offset of the
                 // first peak on the next strip. This keeps the peaks in phase across the strips.
                 rr_pos = k - 10000;
-                outp.Write(UTF8Encoding.UTF8.GetBytes(set_param), 0, UTF8Encoding.UTF8.GetBytes(set_param).Length);
-                len += UTF8Encoding.UTF8.GetBytes(set_param).Length;
+                outp.Write(UTF8Encoding.UTF8.GetBytes(stroke), 0, UTF8Encoding.UTF8.GetBytes(stroke).Length);
+                len += UTF8Encoding.UTF8.GetBytes(stroke).Length;
               }
               outp.Write(UTF8Encoding.UTF8.GetBytes(restore), 0, UTF8Encoding.UTF8.GetBytes(restore).Length);
               len += UTF8Encoding.UTF8.GetBytes(restore).Length;
-              outp.Write(UTF8Encoding.UTF8.GetBytes(a), 0, UTF8Encoding.UTF8.GetBytes(a).Length);
-              len += UTF8Encoding.UTF8.GetBytes(a).Length;
-              outp.Write(UTF8Encoding.UTF8.GetBytes(b), 0, UTF8Encoding.UTF8.GetBytes(b).Length);
-              len += UTF8Encoding.UTF8.GetBytes(b).Length;
+              outp.Write(UTF8Encoding.UTF8.GetBytes(blank_box), 0, UTF8Encoding.UTF8.GetBytes(blank_box).Length);
+              len += UTF8Encoding.UTF8.GetBytes(blank_box).Length;
+              outp.Write(UTF8Encoding.UTF8.GetBytes(begin_text), 0, UTF8Encoding.UTF8.GetBytes(begin_text).Length);
+              len += UTF8Encoding.UTF8.GetBytes(begin_text).Length;
             }
             else
             {
                 string cm = "q\n" + "0.24 0 0 0.24 0 0 cm\n" +
                     "0 0 1771.6 708.66 re\n" + "W n\n" + "7 w\n";
-                string cm1 = "q\n" + "0.24 0 0 0.24 0 -221.1 cm\n" +
+                string cm_spectrum = "q\n" + "0.24 0 0 0.24 0 -221.1 cm\n" +
                     "0 0 1771.6 708.66 re\n" + "W n\n" + "4.7 w\n";
-                string a = "q\n" + "0.24 0 0 0.24 342.7 311.8 cm\n" +
+                string cm_qrs = "q\n" + "0.24 0 0 0.24 342.7 311.8 cm\n" +
                     "0 -354.33 413.4 826.8 re\n" + "W n\n" + "4.7 w\n";
-                string c = "1 g\n-45 -260 480 255 re\nf\n0 g\n";
-                string d = "q\n1 g\n210 230 40 30 re\nf\n" + restore;
-                string b = "q\n1 0 0 1 110.6 283.5 cm\nBT\n/F1 12 Tf\n12 TL\n";
+                string blank_spectrum = "1 g\n-45 -260 480 255 re\nf\n0 g\n";
+                string blank_box = "q\n1 g\n210 230 40 30 re\nf\n" + restore;
+                string begin_text = "q\n1 0 0 1 110.6 283.5 cm\nBT\n/F1 12 Tf\n12 TL\n";
                 string setTextLeading = "q\nBT\n/F1 12 Tf\n14 TL\n";
                 /* scales of the graphs */
                 double time_pix_k = 14.763779527559056;
@@ -284,8 +284,8 @@ namespace ClueSync
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     }
-                    outp.Write(UTF8Encoding.UTF8.GetBytes(set_param + "4.7 w\n"), 0, UTF8Encoding.UTF8.GetBytes(set_param + "4.7 w\n").Length);
-                    len += UTF8Encoding.UTF8.GetBytes(set_param + "4.7 w\n").Length;
+                    outp.Write(UTF8Encoding.UTF8.GetBytes(stroke + "4.7 w\n"), 0, UTF8Encoding.UTF8.GetBytes(stroke + "4.7 w\n").Length);
+                    len += UTF8Encoding.UTF8.GetBytes(stroke + "4.7 w\n").Length;
                     rr_pos = dat._rrdata[0]._data[dat._rrdata[0]._data.Length - i_flen];
                     calc_spectrum_test(ref cd, dat);
                     /* get result */
@@ -334,22 +334,22 @@ namespace ClueSync
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     }
-                    outp.Write(UTF8Encoding.UTF8.GetBytes(set_param), 0, UTF8Encoding.UTF8.GetBytes(set_param).Length);
-                    len += UTF8Encoding.UTF8.GetBytes(set_param).Length;
+                    outp.Write(UTF8Encoding.UTF8.GetBytes(stroke), 0, UTF8Encoding.UTF8.GetBytes(stroke).Length);
+                    len += UTF8Encoding.UTF8.GetBytes(stroke).Length;
                 }
                 outp.Write(UTF8Encoding.UTF8.GetBytes(restore), 0, UTF8Encoding.UTF8.GetBytes(restore).Length);
                 len += UTF8Encoding.UTF8.GetBytes(restore).Length;
 
                 if (res.fft_out == null)
                 {
-                    outp.Write(UTF8Encoding.UTF8.GetBytes(c), 0, UTF8Encoding.UTF8.GetBytes(c).Length);
-                    len += UTF8Encoding.UTF8.GetBytes(c).Length;
+                    outp.Write(UTF8Encoding.UTF8.GetBytes(blank_spectrum), 0, UTF8Encoding.UTF8.GetBytes(blank_spectrum).Length);
+                    len += UTF8Encoding.UTF8.GetBytes(blank_spectrum).Length;
                 }
                 else
                 {
                     /* draw magnitude spectrum in log scale */
-                    outp.Write(UTF8Encoding.UTF8.GetBytes(cm1), 0, UTF8Encoding.UTF8.GetBytes(cm1).Length);
-                    len += UTF8Encoding.UTF8.GetBytes(cm1).Length;
+                    outp.Write(UTF8Encoding.UTF8.GetBytes(cm_spectrum), 0, UTF8Encoding.UTF8.GetBytes(cm_spectrum).Length);
+                    len += UTF8Encoding.UTF8.GetBytes(cm_spectrum).Length;
                     tmp_str = String.Format("{0:d} {1:d} m\n", (int)(4 * fft_pix_k),
                                             (int)(Math.Log(10000 * res.fft_out[4], 10) * log_pix_k));
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
@@ -362,8 +362,8 @@ namespace ClueSync
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     }
-                    outp.Write(UTF8Encoding.UTF8.GetBytes(set_param), 0, UTF8Encoding.UTF8.GetBytes(set_param).Length);
-                    len += UTF8Encoding.UTF8.GetBytes(set_param).Length;
+                    outp.Write(UTF8Encoding.UTF8.GetBytes(stroke), 0, UTF8Encoding.UTF8.GetBytes(stroke).Length);
+                    len += UTF8Encoding.UTF8.GetBytes(stroke).Length;
                     outp.Write(UTF8Encoding.UTF8.GetBytes(restore), 0, UTF8Encoding.UTF8.GetBytes(restore).Length);
                     len += UTF8Encoding.UTF8.GetBytes(restore).Length;
                     outp.Write(UTF8Encoding.UTF8.GetBytes(setTextLeading + "350 -69 Td\n"), 0, UTF8Encoding.UTF8.GetBytes(setTextLeading + "350 -69 Td\n").Length);
@@ -445,8 +445,8 @@ namespace ClueSync
                 // That is 0.72 s at 5 ms per sample.
                 if (calc_mean_qrs(dat, ref mean_qrs) != -1)
                 {
-                    outp.Write(UTF8Encoding.UTF8.GetBytes(a), 0, UTF8Encoding.UTF8.GetBytes(a).Length);
-                    len += UTF8Encoding.UTF8.GetBytes(a).Length;
+                    outp.Write(UTF8Encoding.UTF8.GetBytes(cm_qrs), 0, UTF8Encoding.UTF8.GetBytes(cm_qrs).Length);
+                    len += UTF8Encoding.UTF8.GetBytes(cm_qrs).Length;
                     tmp_str = String.Format("0 {0:d} m\n", (int)(mean_qrs[0] * qrs_y_k));
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                     len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
@@ -456,16 +456,16 @@ namespace ClueSync
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     }
-                    outp.Write(UTF8Encoding.UTF8.GetBytes(set_param), 0, UTF8Encoding.UTF8.GetBytes(set_param).Length);
-                    len += UTF8Encoding.UTF8.GetBytes(set_param).Length;
+                    outp.Write(UTF8Encoding.UTF8.GetBytes(stroke), 0, UTF8Encoding.UTF8.GetBytes(stroke).Length);
+                    len += UTF8Encoding.UTF8.GetBytes(stroke).Length;
                     outp.Write(UTF8Encoding.UTF8.GetBytes(restore), 0, UTF8Encoding.UTF8.GetBytes(restore).Length);
                     len += UTF8Encoding.UTF8.GetBytes(restore).Length;
                 }
-                // The white boxes in d and a are filled over fixed spots of the template.
-                outp.Write(UTF8Encoding.UTF8.GetBytes(d), 0, UTF8Encoding.UTF8.GetBytes(d).Length);
-                len += UTF8Encoding.UTF8.GetBytes(d).Length;
-                outp.Write(UTF8Encoding.UTF8.GetBytes(b), 0, UTF8Encoding.UTF8.GetBytes(b).Length);
-                len += UTF8Encoding.UTF8.GetBytes(b).Length;
+                // blank_box whites out a fixed spot of the template, as on the ECG pages.
+                outp.Write(UTF8Encoding.UTF8.GetBytes(blank_box), 0, UTF8Encoding.UTF8.GetBytes(blank_box).Length);
+                len += UTF8Encoding.UTF8.GetBytes(blank_box).Length;
+                outp.Write(UTF8Encoding.UTF8.GetBytes(begin_text), 0, UTF8Encoding.UTF8.GetBytes(begin_text).Length);
+                len += UTF8Encoding.UTF8.GetBytes(begin_text).Length;
             }
 
             /* print count of used/total signals */
