@@ -64,9 +64,6 @@ namespace ClueSync
         {
           long len, len_max, size;
           int first_id;
-          int len_ecg=FFT_LEN;
-          double start_fft=FFT_STARTPOS;
-          double rate_fft=FFT_RATE;
           string eof = "\nendstream\nendobj\n";
           string xref0 = " 00000 n \n"; 
           /* --- spectral estimates for averaged ecg ---------------------------*/
@@ -120,8 +117,8 @@ namespace ClueSync
           // the output.
           mybuf = new byte[header_pdf.variant[1].body.len];
           inp.Seek(header_pdf.variant[1].body.pos, SeekOrigin.Begin);
-          inp.Read(mybuf, 0, (int)header_pdf.variant[1].body.len);
-          outp.Write(mybuf, 0, (int)mybuf.Length);
+          inp.Read(mybuf, 0, header_pdf.variant[1].body.len);
+          outp.Write(mybuf, 0, mybuf.Length);
             
           size = header_pdf.variant[1].body.len;
           len_max = dat._ecgdata[0]._data.Length;
@@ -253,15 +250,14 @@ namespace ClueSync
                 /* scales of the graphs */
                 double time_pix_k = 14.763779527559056;
                 double rr_pix_k = 393.70078740157476;
-                // Converts a spectrum bin index to page units. Bin i corresponds to i * rate_fft /
-                // len_ecg Hz.
-                double fft_pix_k = 3543.3070866141734 * rate_fft / len_ecg;
+                // Converts a spectrum bin index to page units. Bin i corresponds to i * FFT_RATE /
+                // FFT_LEN Hz.
+                double fft_pix_k = 3543.3070866141734 * FFT_RATE / FFT_LEN;
                 double qrs_x_k = 2.952755905511811;
                 double qrs_y_k = 0.6226529376135675;
                 double rr_aver = 0;
                 // The log axis covers three decades over 708.66 units.
                 double log_pix_k = 708.6614173228346 / Math.Log(1000, 10);
-                double mean_pix_k = time_pix_k;
                 double mean = 0;
                 outp.Write(UTF8Encoding.UTF8.GetBytes(cm), 0, UTF8Encoding.UTF8.GetBytes(cm).Length);
                 len += UTF8Encoding.UTF8.GetBytes(cm).Length;
@@ -277,9 +273,9 @@ namespace ClueSync
                     for (i = 1; i < i_flen; i++)
                     {
                         rr_pos = dat._rrdata[0]._data[i];
-                        rr_aver = (float)rr_pos / 1000.0;
+                        rr_aver = rr_pos / 1000.0;
                         mean += rr_aver;
-                        tmp_str = String.Format("{0:d} {1:d} 2 2 re\n", (int)(mean * mean_pix_k) - 1,
+                        tmp_str = String.Format("{0:d} {1:d} 2 2 re\n", (int)(mean * time_pix_k) - 1,
                                                 (int)((rr_aver - 0.2) * rr_pix_k) - 1);
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
@@ -290,23 +286,20 @@ namespace ClueSync
                     calc_spectrum_test(ref cd, dat);
                     /* get result */
                     res = cd;
-                    /* restore variables */
-                    res.beta = cd.beta;
-                    res.alpha = cd.alpha;
                     /* visualize rr-tachogram with error of trendline */
                     if (!(res.alpha == 0 && res.beta == 0))
                     {
                         // The 0.2 s axis offset is taken out of the intercept, so the trend line
                         // uses the same vertical scale as the points.
                         res.alpha -= 0.2;
-                        tmp_str = String.Format("q\n0 1 0 RG\n{0:d} {1:d} m\n", (int)(mean * mean_pix_k),
+                        tmp_str = String.Format("q\n0 1 0 RG\n{0:d} {1:d} m\n", (int)(mean * time_pix_k),
                                                 (int)((res.alpha + res.beta * mean) * rr_pix_k));
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                         // The second end of the trend line is placed at the time of the first RR
                         // interval. The first end is at the accumulated time of the whole series.
-                        mean = (float)rr_pos / 1000.0;
-                        tmp_str = String.Format("{0:d} {1:d} l\nS\nQ\n", (int)(mean * mean_pix_k),
+                        mean = rr_pos / 1000.0;
+                        tmp_str = String.Format("{0:d} {1:d} l\nS\nQ\n", (int)(mean * time_pix_k),
                                                 (int)((res.alpha + res.beta * mean) * rr_pix_k));
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
@@ -315,8 +308,8 @@ namespace ClueSync
                 if (res.y_trendless != null)
                 {
                     /* draw resampled rr-tachogram */
-                    mean = start_fft;
-                    // The resampled series starts at FFT_STARTPOS and steps by 1/rate_fft seconds,
+                    mean = FFT_STARTPOS;
+                    // The resampled series starts at FFT_STARTPOS and steps by 1/FFT_RATE seconds,
                     // the same grid that calc_spectrum_test used to sample the spline.
                     xi += 4;
                     rr_aver = res.y_trendless[0];
@@ -324,9 +317,9 @@ namespace ClueSync
                                             (int)((rr_aver - 0.2) * rr_pix_k));
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                     len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
-                    for (i = 1; i < len_ecg; i++)
+                    for (i = 1; i < FFT_LEN; i++)
                     {
-                        mean += 1.0 / rate_fft;
+                        mean += 1.0 / FFT_RATE;
                         xi += 4;
                         rr_aver = res.y_trendless[i];
                         tmp_str = String.Format("{0:d} {1:d} l\n", (int)(mean * time_pix_k),
@@ -355,7 +348,7 @@ namespace ClueSync
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                     len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     // Only bins up to 0.5 Hz are drawn, which is the upper edge of the VHF band.
-                    for (i = 5; i < len_ecg && i * rate_fft / len_ecg <= 0.5; i++)
+                    for (i = 5; i < FFT_LEN && i * FFT_RATE / FFT_LEN <= 0.5; i++)
                     {
                         tmp_str = String.Format("{0:d} {1:d} l\n", (int)(i * fft_pix_k),
                                                 (int)(Math.Log(10000 * res.fft_out[i], 10) * log_pix_k));
@@ -402,7 +395,7 @@ namespace ClueSync
                         len += UTF8Encoding.UTF8.GetBytes(set_fill_gray).Length;
                     }
                     // LF/HF has no guard against zero. A zero HF formats as infinity or NaN.
-                    tmp_str = String.Format("0 -1 Td\n({0:0.00})'\n", (res.lf / res.hf) * 1);
+                    tmp_str = String.Format("0 -1 Td\n({0:0.00})'\n", res.lf / res.hf);
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                     len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
 
@@ -420,11 +413,11 @@ namespace ClueSync
                         len += UTF8Encoding.UTF8.GetBytes(set_fill_gray).Length;
                     }
 
-                    tmp_str = String.Format("0 -3 Td\n({0:0.0} %)'\n", res.m_lf * 1);
+                    tmp_str = String.Format("0 -3 Td\n({0:0.0} %)'\n", res.m_lf);
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                     len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
 
-                    tmp_str = String.Format("0 -1 Td\n({0:0.0} %)'\n", res.m_hf * 1);
+                    tmp_str = String.Format("0 -1 Td\n({0:0.0} %)'\n", res.m_hf);
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                     len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     if ((res.lf <= 0.000003) && (res.hf <= 0.000003))
@@ -432,7 +425,7 @@ namespace ClueSync
                         outp.Write(UTF8Encoding.UTF8.GetBytes(set_fill_gray), 0, UTF8Encoding.UTF8.GetBytes(set_fill_gray).Length);
                         len += UTF8Encoding.UTF8.GetBytes(set_fill_gray).Length;
                     }
-                    tmp_str = String.Format("0 -1 Td\n({0:0.00})'\n", (res.m_lf / res.m_hf) * 1);
+                    tmp_str = String.Format("0 -1 Td\n({0:0.00})'\n", res.m_lf / res.m_hf);
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                     len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     outp.Write(UTF8Encoding.UTF8.GetBytes(endtext), 0, UTF8Encoding.UTF8.GetBytes(endtext).Length);
@@ -440,8 +433,8 @@ namespace ClueSync
                 }
 
                 /* draw averaged qrs shape */
-                float[] mean_qrs = new float[len_ecg * 2];
-                // mean_qrs is sized len_ecg*2 (1024), but only the first 140 points are drawn.
+                float[] mean_qrs = new float[FFT_LEN * 2];
+                // mean_qrs is sized FFT_LEN*2 (1024), but only the first 140 points are drawn.
                 // That is 0.72 s at 5 ms per sample.
                 if (calc_mean_qrs(dat, ref mean_qrs) != -1)
                 {
@@ -552,8 +545,8 @@ namespace ClueSync
           /* suppose variant[1] is OK !!! */
           inp.Seek(header_pdf.variant[1].xref.pos, SeekOrigin.Begin);
           mybuf = new byte[header_pdf.variant[1].xref.len];
-          inp.Read(mybuf, 0, (int)header_pdf.variant[1].xref.len);
-          outp.Write(mybuf, 0, (int)mybuf.Length);
+          inp.Read(mybuf, 0, header_pdf.variant[1].xref.len);
+          outp.Write(mybuf, 0, mybuf.Length);
           int v;
           int r;
           for (i = 0; i < count; i++)
@@ -570,14 +563,14 @@ namespace ClueSync
           }
           inp.Seek(header_pdf.variant[1].trailer.pos, SeekOrigin.Begin);
           mybuf = new byte[header_pdf.variant[1].trailer.len];
-          inp.Read(mybuf, 0, (int)header_pdf.variant[1].trailer.len);
-          outp.Write(mybuf, 0, (int)mybuf.Length);
+          inp.Read(mybuf, 0, header_pdf.variant[1].trailer.len);
+          outp.Write(mybuf, 0, mybuf.Length);
           /* position of xref table */
           outp.Write(UTF8Encoding.UTF8.GetBytes(size.ToString()), 0, UTF8Encoding.UTF8.GetBytes(size.ToString()).Length);
           inp.Seek(header_pdf.variant[1].eof.pos, SeekOrigin.Begin);
           mybuf = new byte[header_pdf.variant[1].eof.len];
-          inp.Read(mybuf, 0, (int)header_pdf.variant[1].eof.len);
-          outp.Write(mybuf, 0, (int)mybuf.Length);
+          inp.Read(mybuf, 0, header_pdf.variant[1].eof.len);
+          outp.Write(mybuf, 0, mybuf.Length);
         }
 
         /* NOTE:
@@ -889,7 +882,7 @@ namespace ClueSync
             }
 
             /* calculate autospectrum */
-            four1(ref inbuf, (long)FFT_LEN, -1);
+            four1(ref inbuf, FFT_LEN, -1);
             float[] output = inbuf;
             for (i3 = 0; i3 < FFT_LEN; i3++)
             {
