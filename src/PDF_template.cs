@@ -348,7 +348,7 @@ namespace ClueSync
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                     len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     // Only bins up to 0.5 Hz are drawn, which is the upper edge of the VHF band.
-                    for (i = 5; i < FFT_LEN && i * FFT_RATE / FFT_LEN <= 0.5; i++)
+                    for (i = 5; i < FFT_LEN && i * FFT_RATE / FFT_LEN <= VHF_HIGH; i++)
                     {
                         tmp_str = String.Format("{0:d} {1:d} l\n", (int)(i * fft_pix_k),
                                                 (int)(Math.Log(10000 * res.fft_out[i], 10) * log_pix_k));
@@ -854,7 +854,7 @@ namespace ClueSync
               splint(x_raw, y_raw, y2, rr_count, pos, ref rr_duration);
               resampled[len] = rr_duration;
               /* Hann window */
-              rr_duration *= (float)(Math.Cos(-3.14159265 + i3*2.0*3.14159265/512.0) + 1.0) / 2f;
+              rr_duration *= (float)(Math.Cos(-3.14159265 + i3*2.0*3.14159265/FFT_LEN) + 1.0) / 2f;
               len++; 
               input[i3*2] = rr_duration;
               input[i3*2+1] = 0;
@@ -877,7 +877,7 @@ namespace ClueSync
             /* window the data */
             for (i3 = 0; i3 < FFT_LEN; i3++) 
             {
-              inbuf[i3*2] = input[i3] * (float)(Math.Cos(-3.14159265 + i3*2.0*3.14159265/512.0) + 1.0) / 2f;
+              inbuf[i3*2] = input[i3] * (float)(Math.Cos(-3.14159265 + i3*2.0*3.14159265/FFT_LEN) + 1.0) / 2f;
               inbuf[i3*2+1] = 0;
             }
 
@@ -886,21 +886,21 @@ namespace ClueSync
             float[] output = inbuf;
             for (i3 = 0; i3 < FFT_LEN; i3++)
             {
-              frq = i3*FFT_RATE/512.0;
+              frq = i3*FFT_RATE/FFT_LEN;
               // Power is computed in place. output[i3] is written only after reading bins 2*i3 and
               // 2*i3+1, which are never below i3, so no unread data is overwritten.
-              output[i3] = (output[2*i3]*output[2*i3] + output[2*i3+1]*output[2*i3+1])/512f/2f;
+              output[i3] = (output[2*i3]*output[2*i3] + output[2*i3+1]*output[2*i3+1])/FFT_LEN/2f;
               if ((frq > 0.05)&&(frq < 0.5)&&(output[i3] > cdata.max_fft_out)) 
                 cdata.max_fft_out = output[i3];
               if ((frq >= LF_LOW)&&(frq <= LF_HIGH)){//LF
-                // Multiplying by the bin width FFT_RATE/512 turns bin power into band power in s².
-                cdata.lf += output[i3] * FFT_RATE/512.0;
+                // Multiplying by the bin width FFT_RATE/FFT_LEN turns bin power into band power in s².
+                cdata.lf += output[i3] * FFT_RATE/FFT_LEN;
               }
               if ((frq >= HF_LOW)&&(frq <= HF_HIGH)){//HF 
-                cdata.hf += output[i3] * FFT_RATE/512.0;
+                cdata.hf += output[i3] * FFT_RATE/FFT_LEN;
               }
               if ((frq >= VHF_LOW)&&(frq <= VHF_HIGH)){//VHF
-                cdata.vhf += output[i3] * FFT_RATE/512.0;
+                cdata.vhf += output[i3] * FFT_RATE/FFT_LEN;
               }
             }
             cdata.fft_out = output;
