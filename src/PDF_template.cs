@@ -823,8 +823,7 @@ namespace ClueSync
               rr_duration += rr_raw[loop] / 1000f;
               if (rr_flags[loop]==1)
               {
-                // A gap of more than 4 s at or after the spectrum start aborts the analysis. The
-                // source keeps this as written.
+                // A gap of more than 4 s at or after the spectrum start aborts the analysis.
                 if ((rr_duration>4)&&(beat_time>=FFT_STARTPOS)) 
                   return 0;
                 beat_time += rr_duration;
@@ -904,7 +903,7 @@ namespace ClueSync
               }
             }
             cdata.fft_out = output;
-            // LF is normalized by the squared heart period. The constant here is taken as given.
+            // LF is normalized by the squared heart period.
             cdata.m_lf = cdata.lf/cdata.heart_period/cdata.heart_period*193340.4940923738;
             cdata.m_hf = cdata.hf/0.00048*100;
             return len;
