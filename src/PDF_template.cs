@@ -258,7 +258,7 @@ namespace ClueSync
                 double rr_aver = 0;
                 // The log axis covers three decades over 708.66 units.
                 double log_pix_k = 708.6614173228346 / Math.Log(1000, 10);
-                double mean = 0;
+                double time = 0;
                 outp.Write(UTF8Encoding.UTF8.GetBytes(cm), 0, UTF8Encoding.UTF8.GetBytes(cm).Length);
                 len += UTF8Encoding.UTF8.GetBytes(cm).Length;
                 i_flen = dat._rrdata[0]._data.Length;
@@ -266,16 +266,15 @@ namespace ClueSync
                 {
                     /* plot all rr points on the summary rr figure */
                     rr_pos = dat._rrdata[0]._data[dat._rrdata[0]._data.Length - i_flen];
-                    // mean is reused here as the running time axis in seconds. It starts at the
-                    // first RR interval and adds each interval in turn, so every point is drawn at
-                    // its beat time.
-                    mean = rr_pos / 1000f;
+                    // time is the axis in seconds. It starts at the first RR interval and adds
+                    // each interval in turn, so every point is drawn at its beat time.
+                    time = rr_pos / 1000f;
                     for (i = 1; i < i_flen; i++)
                     {
                         rr_pos = dat._rrdata[0]._data[i];
                         rr_aver = rr_pos / 1000.0;
-                        mean += rr_aver;
-                        tmp_str = String.Format("{0:d} {1:d} 2 2 re\n", (int)(mean * time_pix_k) - 1,
+                        time += rr_aver;
+                        tmp_str = String.Format("{0:d} {1:d} 2 2 re\n", (int)(time * time_pix_k) - 1,
                                                 (int)((rr_aver - 0.2) * rr_pix_k) - 1);
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
@@ -292,15 +291,15 @@ namespace ClueSync
                         // The 0.2 s axis offset is taken out of the intercept, so the trend line
                         // uses the same vertical scale as the points.
                         res.alpha -= 0.2;
-                        tmp_str = String.Format("q\n0 1 0 RG\n{0:d} {1:d} m\n", (int)(mean * time_pix_k),
-                                                (int)((res.alpha + res.beta * mean) * rr_pix_k));
+                        tmp_str = String.Format("q\n0 1 0 RG\n{0:d} {1:d} m\n", (int)(time * time_pix_k),
+                                                (int)((res.alpha + res.beta * time) * rr_pix_k));
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                         // The second end of the trend line is placed at the time of the first RR
                         // interval. The first end is at the accumulated time of the whole series.
-                        mean = rr_pos / 1000.0;
-                        tmp_str = String.Format("{0:d} {1:d} l\nS\nQ\n", (int)(mean * time_pix_k),
-                                                (int)((res.alpha + res.beta * mean) * rr_pix_k));
+                        time = rr_pos / 1000.0;
+                        tmp_str = String.Format("{0:d} {1:d} l\nS\nQ\n", (int)(time * time_pix_k),
+                                                (int)((res.alpha + res.beta * time) * rr_pix_k));
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     }
@@ -308,21 +307,21 @@ namespace ClueSync
                 if (res.y_trendless != null)
                 {
                     /* draw resampled rr-tachogram */
-                    mean = FFT_STARTPOS;
+                    time = FFT_STARTPOS;
                     // The resampled series starts at FFT_STARTPOS and steps by 1/FFT_RATE seconds,
                     // the same grid that calc_spectrum_test used to sample the spline.
                     xi += 4;
                     rr_aver = res.y_trendless[0];
-                    tmp_str = String.Format("{0:d} {1:d} m\n", (int)(mean * time_pix_k),
+                    tmp_str = String.Format("{0:d} {1:d} m\n", (int)(time * time_pix_k),
                                             (int)((rr_aver - 0.2) * rr_pix_k));
                     outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                     len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
                     for (i = 1; i < FFT_LEN; i++)
                     {
-                        mean += 1.0 / FFT_RATE;
+                        time += 1.0 / FFT_RATE;
                         xi += 4;
                         rr_aver = res.y_trendless[i];
-                        tmp_str = String.Format("{0:d} {1:d} l\n", (int)(mean * time_pix_k),
+                        tmp_str = String.Format("{0:d} {1:d} l\n", (int)(time * time_pix_k),
                                                 (int)((rr_aver - 0.2) * rr_pix_k));
                         outp.Write(UTF8Encoding.UTF8.GetBytes(tmp_str), 0, UTF8Encoding.UTF8.GetBytes(tmp_str).Length);
                         len += UTF8Encoding.UTF8.GetBytes(tmp_str).Length;
